@@ -132,8 +132,11 @@ namespace Selnenia.Crypto
 			{
 				// Check if the block buffer is empty, first
 				if (read_pos_ == message_len_)
-					if (!fill_buffer())
+					if (read_pos_ < 0 || !fill_buffer())
+					{
+						read_pos_ = message_len_ = -1;  // Failed: every later Read returns 0
 						break;
+					}
 
 				// Copy the minimum of the amount of valid data left in the block buffer and
 				// the entire size of the destination buffer into the destination buffer
