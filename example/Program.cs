@@ -26,11 +26,12 @@ var output = new CryptoOutputStream(ciphertext, new AesTransform(secret, true), 
 byte[] text = Encoding.UTF8.GetBytes(string.Join(" ", args));
 output.Write(text, 0, text.Length);
 output.Flush();
-Console.WriteLine(Convert.ToHexString(ciphertext.ToArray()));
+byte[] sent = ciphertext.ToArray();
+Console.WriteLine(Convert.ToHexString(sent));
 
 // Decapsulate the secret with the private key, and read the text back
 var received = new byte[EcP256.SharedSecretSize];
 EcP256.decrypt(private_key, message, received);
-var input = new CryptoInputStream(new MemoryStream(ciphertext.ToArray()), new AesTransform(received, false), BufferLen);
+var input = new CryptoInputStream(new MemoryStream(sent), new AesTransform(received, false), BufferLen);
 Console.WriteLine(new StreamReader(input, Encoding.UTF8).ReadToEnd());
 return 0;
