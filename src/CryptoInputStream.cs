@@ -58,7 +58,7 @@ namespace Selnenia.Crypto
 
 			// Read the rest of the message
 			int plaintext_blocks_len = (message_len_+block_size-1) / block_size * block_size;
-			if (plaintext_blocks_len > buffer_.Length)
+			if (message_len_ > buffer_.Length)
 				return false;  // Buffer length is too small
 
 			while (buffer_pos != plaintext_blocks_len)

@@ -150,7 +150,12 @@ namespace Selnenia.Crypto
 		{
 			base.Dispose(disposing);
 			if (disposing)
+			{
+				// Write the remaining data from the buffer, as Flush does
+				if (message_len_ != HeaderLen)
+					flush_buffer();
 				plaintext_.Dispose();
+			}
 		}
 	}
 }

@@ -56,6 +56,12 @@ namespace Selnenia.Crypto.Tests
 			byte[] expected = aes.EncryptCbc(framed.ToArray(), new byte[16], PaddingMode.None);
 
 			Assert.Equal(expected, encrypt(data_, 32));
+
+			// Dispose with no Flush writes the last message too
+			var ciphertext = new MemoryStream();
+			using (var s = new CryptoOutputStream(ciphertext, new AesTransform(key_, true), 32))
+				s.Write(data_, 0, data_.Length);
+			Assert.Equal(expected, ciphertext.ToArray());
 		}
 
 		[Fact]
