@@ -31,7 +31,7 @@ namespace Selnenia.Crypto.Tests
 			var received = new byte[EcP256.SharedSecretSize];
 			EcP256.decrypt(private_key, message, received);
 
-			Assert.NotEqual(new byte[32], secret);
+			Assert.NotEqual(new byte[EcP256.SharedSecretSize], secret);
 			Assert.Equal(secret, received);
 			// Importing the key pair checks that the public key is d*G
 			Assert.Equal(secret, ecdh(public_key, private_key).DeriveRawSecretAgreement(ecdh(message, null).PublicKey));
@@ -48,12 +48,12 @@ namespace Selnenia.Crypto.Tests
 			var secret = new byte[EcP256.SharedSecretSize];
 			var message = new byte[EcP256.MessageSize];
 			EcP256.encrypt(public_key, RandomNumberGenerator.GetBytes(EcP256.NonceSize), secret, message);
-			Assert.Equal(new byte[32], secret);
-			Assert.Equal(new byte[65], message);
+			Assert.Equal(new byte[EcP256.SharedSecretSize], secret);
+			Assert.Equal(new byte[EcP256.MessageSize], message);
 
 			secret[0] = 1;
 			EcP256.decrypt(private_key, public_key, secret);
-			Assert.Equal(new byte[32], secret);
+			Assert.Equal(new byte[EcP256.SharedSecretSize], secret);
 		}
 
 		[Fact]
